@@ -65,14 +65,14 @@ namespace ZAPERTOBHOD
                 return;
             }
             Load += Form1_Load;
-            // Fire-and-forget. The constructor cannot await, so any exception that escapes this
-            // task is unobserved. The progressBar.Invoke inside also needs the window handle to
-            // exist at this point.
-            CheckAndDownloadFilesAsync();
         }
 
         private void Form1_Load(object sender, EventArgs e)
         {
+            // Fire-and-forget. Load cannot await, so any exception that escapes this task is
+            // unobserved. The progressBar.Invoke inside needs the window handle, which exists by
+            // the time Load is raised.
+            CheckAndDownloadFilesAsync();
         }
 
         /// <summary>
