@@ -12,8 +12,6 @@ namespace ZAPERTOBHOD
         [STAThread]
         private static void Main()
         {
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
             Form1 form = new Form1();
             if (!form.IsDisposed)
             {
