@@ -376,13 +376,15 @@ namespace ZAPERTOBHOD
             {
                 string binPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin");
                 string winwsPath = Path.Combine(binPath, "winws.exe");
-                // When winws.exe is missing, only a message is shown. The form stays in
-                // TemporaryBypassEnabled mode, because the caller sees no exception.
+                // When winws.exe is missing, only a message is shown. The caller sees no
+                // exception, so the form goes back to Normal mode here.
                 if (!File.Exists(winwsPath))
                 {
                     cmdOutputBox.Invoke((MethodInvoker)delegate
                     {
                         cmdOutputBox.AppendText($"Ошибка: Файл winws.exe не найден в папке 'bin'. Пожалуйста, убедитесь, что файл существует.\n");
+                        ToggleButtons(AppMode.Normal);
+                        isTemporaryBypassEnabled = false;
                     });
                     return;
                 }
@@ -422,10 +424,13 @@ namespace ZAPERTOBHOD
                 {
                     // The process kept here is cmd.exe, not winws. DisableTemporaryBypassAsync
                     // therefore also kills winws by name.
+                    temporaryBypassProcess?.Dispose();
                     temporaryBypassProcess = new Process { StartInfo = psi };
+                    // BeginInvoke does not wait for the UI thread, which DisableTemporaryBypassAsync
+                    // blocks in WaitForExit until the last (null) line has been handled.
                     temporaryBypassProcess.OutputDataReceived += (sender, args) =>
                     {
-                        this.Invoke((MethodInvoker)delegate
+                        this.BeginInvoke((MethodInvoker)delegate
                         {
                             if (!string.IsNullOrEmpty(args.Data))
                                 cmdOutputBox.AppendText($"{args.Data}\n");
@@ -433,7 +438,7 @@ namespace ZAPERTOBHOD
                     };
                     temporaryBypassProcess.ErrorDataReceived += (sender, args) =>
                     {
-                        this.Invoke((MethodInvoker)delegate
+                        this.BeginInvoke((MethodInvoker)delegate
                         {
                             if (!string.IsNullOrEmpty(args.Data))
                                 cmdOutputBox.AppendText($"Ошибка: {args.Data}\n");
@@ -453,6 +458,8 @@ namespace ZAPERTOBHOD
                     cmdOutputBox.Invoke((MethodInvoker)delegate
                     {
                         cmdOutputBox.AppendText($"Ошибка при выполнении обхода: {ex.Message}\n");
+                        ToggleButtons(AppMode.Normal);
+                        isTemporaryBypassEnabled = false;
                     });
                 }
             });
@@ -631,9 +638,10 @@ namespace ZAPERTOBHOD
                 cmdOutputBox.AppendText("===============================================\n");
 
                 // The binPath= and start= syntax of sc needs the space after the equals sign. The
-                // executable path is wrapped in escaped quotes inside the outer quotes, so spaces
-                // in the path survive in the stored command line.
-                string createCommand = $"sc create {serviceName} binPath= \"\\\"{Path.Combine(binPath, "winws.exe")}\\\" {args}\" DisplayName= \"zapret\" start= auto";
+                // executable path is wrapped in escaped quotes inside the outer quotes, and the
+                // quotes in args are escaped the same way, so spaces in the paths survive in the
+                // stored command line.
+                string createCommand = $"sc create {serviceName} binPath= \"\\\"{Path.Combine(binPath, "winws.exe")}\\\" {args.Replace("\"", "\\\"")}\" DisplayName= \"zapret\" start= auto";
                 await ExecuteCommandAsync(createCommand);
 
                 await ExecuteCommandAsync($"sc description {serviceName} \"zapret DPI bypass software\"");

@@ -86,6 +86,7 @@ namespace ZAPERTOBHOD.Tests
                 string commandLine = File.ReadAllText(Path.Combine(state, "services", "zapret"));
                 Assert.Matches("^\"[^\"]*winws\\.exe\" --wf-tcp=80,443 ", commandLine);
                 Assert.Equal(3, Regex.Matches(commandLine, " --new ").Count);
+                Assert.Equal(3, Regex.Matches(commandLine, Regex.Escape($" --hostlist=\"{RunningForm.BinFolder}\\list-general.txt\" ")).Count);
                 int pid = int.Parse(File.ReadAllText(Path.Combine(state, "services", "zapret.pid")));
                 Assert.Equal("winws", Process.GetProcessById(pid).ProcessName);
             }
