@@ -29,10 +29,6 @@ namespace ZAPERTOBHOD
         private string serverAddress;
         private bool isVpnConnected;
         private bool isTemporaryBypassEnabled;
-        /// <summary>
-        /// The lists "zapret", "WinDivert" and "WinDivert14" appear three times below. Keep them in
-        /// step, or one path will leave a driver service behind.
-        /// </summary>
         private CancellationTokenSource cts = new CancellationTokenSource();
 
         private IContainer components = null;
@@ -240,6 +236,8 @@ namespace ZAPERTOBHOD
         /// </summary>
         private async Task StopAndDeleteServicesAsync()
         {
+            // The lists "zapret", "WinDivert" and "WinDivert14" appear here and twice below. Keep
+            // them in step, or one path will leave a driver service behind.
             string[] services = new string[] { "zapret", "WinDivert", "WinDivert14" };
             foreach (var service in services)
             {
