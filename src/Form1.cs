@@ -294,7 +294,7 @@ namespace ZAPERTOBHOD
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
 
-                // Process.WaitForExitAsync does not exist on .NET Framework 4.7.2, so it is looked
+                // Process.WaitForExitAsync does not exist on .NET Framework, so it is looked
                 // up by reflection and the blocking WaitForExit on a pool thread is the fallback.
                 var waitForExitAsync = typeof(Process).GetMethod("WaitForExitAsync", Type.EmptyTypes);
                 if (waitForExitAsync != null)
