@@ -942,14 +942,14 @@ namespace ZAPERTOBHOD
         /// </summary>
         private void InitializeComponent()
         {
-            this.ClientSize = new System.Drawing.Size(400, 510);
+            this.ClientSize = new Size(400, 510);
             this.Controls.Add(this.tableLayoutPanel);
             this.Controls.Add(this.cmdOutputBox);
             this.Controls.Add(this.progressBar);
             this.Name = "Form1";
             this.Text = "BY Jalribex";
             this.Opacity = 0.9;
-            this.BackColor = System.Drawing.Color.FromArgb(45, 45, 48);
+            this.BackColor = Color.FromArgb(45, 45, 48);
             this.FormBorderStyle = FormBorderStyle.FixedSingle;
             this.StartPosition = FormStartPosition.CenterScreen;
             this.MaximizeBox = false;
@@ -1073,7 +1073,7 @@ namespace ZAPERTOBHOD
             this.progressBar.ForeColor = Color.Blue;
 
             // Form1
-            this.ClientSize = new System.Drawing.Size(400, 510);
+            this.ClientSize = new Size(400, 510);
             this.Controls.Add(this.tableLayoutPanel);
             this.Controls.Add(this.cmdOutputBox);
             this.Controls.Add(this.progressBar);
