@@ -969,7 +969,7 @@ namespace ZAPERTOBHOD
             this.tableLayoutPanel.ColumnCount = 1;
             this.tableLayoutPanel.RowCount = 6;
             this.tableLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < this.tableLayoutPanel.RowCount; i++)
             {
                 this.tableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, 50F));
             }
